@@ -65,4 +65,6 @@ internal enum GroupFlags
     luxGROUP_SCENE_SET = 0x20000,
     luxGROUP_HAS_CENTER = 0x40000,
     luxGROUP_HIDDEN_SCENE_SET = 0x80000,
+    luxGROUP_VISIBLE = 0x100000,
+    luxGROUP_OBJECT = 0x200000,
 }

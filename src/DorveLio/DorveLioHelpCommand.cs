@@ -1,8 +1,6 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.DocObjects;
 
 using System.Runtime.InteropServices;

@@ -1,6 +1,5 @@
 using Rhino;
 using Rhino.Commands;
-using Rhino.Collections;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using Rhino.UI;

@@ -6,12 +6,10 @@ using System.Text;
 using System.Runtime.InteropServices;
 using Rhino;
 using Rhino.Commands;
-using Rhino.Input;
 using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.UI;
 using Rhino.DocObjects;
-using Rhino.Runtime;
 using System.Reflection;
 using System.IO;
 
