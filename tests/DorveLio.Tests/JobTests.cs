@@ -146,20 +146,22 @@ namespace DorveLio.Tests
     [Fact]
     public void SettingsPanel_BoxMirrorsStoredSetting_ChangeIsStoredAndFollowedByExport()
     {
-      RhinoHost.LoadPlugIn(Host.PlugInPath);
-      Host.PlugIn.Settings.SetBool("useOpenPBRonExport", true);
+      var settings = RhinoHost.LoadPlugIn(Host.PlugInPath).Settings;
+      settings.SetBool("useOpenPBRonExport", false);
       Panels.ClosePanel(PanelId);
       Host.Run("DorveLioSettings", new RhinoDoc());
       var box = Control<Eto.Forms.CheckBox>(Panels.GetPanel(PanelId), "useOpenPBRCheckBox");
-      Assert.True(box.Checked);
+      Assert.False(box.Checked);
 
+      box.Checked = true;
+      Assert.True(settings.GetBool("useOpenPBRonExport", false));
       box.Checked = false;
 
-      Assert.False(Host.PlugIn.Settings.GetBool("useOpenPBRonExport", true));
+      Assert.False(settings.GetBool("useOpenPBRonExport", true));
       string scene = Host.Export(DemoModel.Create());
       Assert.DoesNotContain("setUseOpenPBR 1", scene);
       Assert.Contains("setMaterialName \"Gold\"\nsetDiffuse", scene);
-      Host.PlugIn.Settings.SetBool("useOpenPBRonExport", true);
+      settings.SetBool("useOpenPBRonExport", true);
     }
 
     [Fact]
