@@ -10,18 +10,11 @@ using Rhino.PlugIns;
 
 namespace Rhino
 {
-  public enum UnitSystem { Millimeters, Centimeters, Meters, Inches, Feet }
+  public enum UnitSystem { Millimeters, Meters }
 
   public static class RhinoMath
   {
-    static double MetersPerUnit(UnitSystem units) => units switch
-    {
-      UnitSystem.Millimeters => 0.001,
-      UnitSystem.Centimeters => 0.01,
-      UnitSystem.Inches => 0.0254,
-      UnitSystem.Feet => 0.3048,
-      _ => 1.0,
-    };
+    static double MetersPerUnit(UnitSystem units) => units == UnitSystem.Millimeters ? 0.001 : 1.0;
 
     /// <summary>The factor that turns a length in <paramref name="from"/> into one in <paramref name="to"/>.</summary>
     public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPerUnit(from) / MetersPerUnit(to);
