@@ -36,6 +36,8 @@ namespace Rhino.DocObjects
       Document = doc;
       Geometry = geometry;
       Attributes = attributes;
+      if (attributes.ObjectId == Guid.Empty)
+        attributes.ObjectId = Guid.NewGuid();
       ObjectType = type;
       RuntimeSerialNumber = ++lastSerialNumber;
     }
@@ -70,8 +72,6 @@ namespace Rhino.DocObjects
 
     internal static RhinoObject Create(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes)
     {
-      if (attributes.ObjectId == Guid.Empty)
-        attributes.ObjectId = Guid.NewGuid();
       return geometry switch
       {
         Mesh => new MeshObject(doc, geometry, attributes),

@@ -159,7 +159,10 @@ namespace Rhino.Geometry
     public int Order { get; private set; }
     public List<double> Knots { get; private set; }
     public List<ControlPoint> Points { get; private set; }
-    public Interval Domain => new Interval(Knots[Order - 2], Knots[Knots.Count - Order + 1]);
+    public Interval Domain => KnotDomain(Knots, Order);
+
+    /// <summary>The domain of Rhino-style knots: from knot order - 2 to the one order - 1 from the end.</summary>
+    internal static Interval KnotDomain(List<double> knots, int order) => new Interval(knots[order - 2], knots[knots.Count - order + 1]);
 
     /// <summary>A clamped curve with uniform knots through the given control points.</summary>
     public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
@@ -200,11 +203,8 @@ namespace Rhino.Geometry
 
     public bool MakeRational() => true;
 
-    public Interval Domain(int direction)
-    {
-      var (knots, order) = direction == 0 ? (KnotsU, OrderU) : (KnotsV, OrderV);
-      return new Interval(knots[order - 2], knots[knots.Count - order + 1]);
-    }
+    public Interval Domain(int direction) =>
+      direction == 0 ? NurbsCurve.KnotDomain(KnotsU, OrderU) : NurbsCurve.KnotDomain(KnotsV, OrderV);
 
     /// <summary>A bilinear surface through four corners, counter-clockwise from a.</summary>
     public static NurbsSurface CreateFromCorners(Point3d a, Point3d b, Point3d c, Point3d d)

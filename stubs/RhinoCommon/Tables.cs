@@ -47,11 +47,9 @@ namespace Rhino.DocObjects.Tables
 
     public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes)
     {
-      attributes ??= new ObjectAttributes();
-      if (attributes.ObjectId == Guid.Empty)
-        attributes.ObjectId = Guid.NewGuid();
-      base.Add(new InstanceObject(doc, doc.InstanceDefinitions[instanceDefinitionIndex], instanceXform, attributes));
-      return attributes.ObjectId;
+      var obj = new InstanceObject(doc, doc.InstanceDefinitions[instanceDefinitionIndex], instanceXform, attributes ?? new ObjectAttributes());
+      base.Add(obj);
+      return obj.Id;
     }
 
     /// <summary>Replaces an object's geometry by a new object with the same attributes and a new
