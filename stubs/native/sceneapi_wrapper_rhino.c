@@ -1,22 +1,42 @@
 /* Stand-in for DorveLio Studio's connection library (a renderer, not on these machines). It renders
  * nothing: every call it receives is written as one line, its name and its arguments, arrays in
  * full; between openFile and closeFile to that file, and from a successful connect to disconnect
- * to standard output. Its own studio version comes from DORVELIO_STUDIO_VERSION ("major.minor",
+ * to standard output. A call received while neither is so is kept, in order, and written first
+ * when the next file opens or the next connection succeeds (after the connect line); a failed
+ * connect drops them. Its own studio version comes from DORVELIO_STUDIO_VERSION ("major.minor",
  * default 14.2). */
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
-static FILE *file;
+static FILE *file, *pending;
+static char *pendingText;
+static size_t pendingSize;
 static int live, sentThisSession, hadModelBefore, nextId, major, minor;
-static char lastError[256], activeCam[256];
+static char lastError[256];
 
 static void put(const char *format, ...)
 {
     va_list args;
-    if (file) { va_start(args, format); vfprintf(file, format, args); va_end(args); }
-    if (live) { va_start(args, format); vfprintf(stdout, format, args); va_end(args); }
+    if (!file && !live && !pending)
+        pending = open_memstream(&pendingText, &pendingSize);
+    FILE *out = file ? file : live ? stdout : pending;
+    va_start(args, format);
+    vfprintf(out, format, args);
+    va_end(args);
+}
+
+/* Writes the kept calls where the output now goes (send) or drops them. */
+static void takePending(int send)
+{
+    if (!pending)
+        return;
+    fclose(pending);
+    pending = NULL;
+    if (send)
+        put("%s", pendingText);
+    free(pendingText);
 }
 
 static void endLine(void)
@@ -39,12 +59,18 @@ static void endLine(void)
 #define CALL_FLOATS(name) void name(const float *v, int n) { put(#name); ARRAY("%g", v, n); endLine(); }
 #define CALL_ID(name) void name(int *id) { *id = ++nextId; put(#name " %d", *id); endLine(); }
 
-void openFile(const char *fileName) { file = fopen(fileName, "w"); }
+void openFile(const char *fileName)
+{
+    file = fopen(fileName, "w");
+    if (file)
+        takePending(1);
+}
 void closeFile(void) { if (file) fclose(file); file = NULL; }
 
 int setActiveCam(const char *name)
 {
-    snprintf(activeCam, sizeof activeCam, "%s", name);
+    put("setActiveCam \"%s\"", name);
+    endLine();
     return 1;
 }
 
@@ -58,12 +84,15 @@ int connect(const char *modelName, int minVersion, int maxVersion, int update, c
     if (major < minVersion || major > maxVersion)
     {
         snprintf(lastError, sizeof lastError, "DorveLio Studio %d.%d is not within versions %d to %d", major, minor, minVersion, maxVersion);
+        takePending(0);
         return 0;
     }
     live = 1;
     sentThisSession = 0;
-    put("connect \"%s\" %d %d %d \"%s\" activeCam \"%s\"", modelName, minVersion, maxVersion, update, rhinoVersion, activeCam);
+    put("connect \"%s\" %d %d %d \"%s\"", modelName, minVersion, maxVersion, update, rhinoVersion);
     endLine();
+    takePending(1);
+    fflush(stdout);
     return 1;
 }
 

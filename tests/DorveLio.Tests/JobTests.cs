@@ -53,7 +53,7 @@ namespace DorveLio.Tests
       var (result, output) = Host.Run("DorveLioRender", DemoModel.Create());
 
       Assert.Equal(Result.Success, result);
-      Assert.Matches(new Regex("^connect \"\" 8 99 0 .*activeCam \"Perspective\"$", RegexOptions.Multiline), output);
+      Assert.Matches(new Regex("^connect \"\" 8 99 0 .*\nsetMeterScale 1000\nsetActiveCam \"Perspective\"$", RegexOptions.Multiline), output);
       Assert.Contains("beginCamera \"Perspective\"", output);
       Assert.Contains("beginCamera \"Entrance\"", output);
       foreach (var name in new[] { "Floor", "Wall", "Column", "Lamp", "Chair" })
@@ -124,6 +124,7 @@ namespace DorveLio.Tests
 
       string scene = Host.Export(doc);
 
+      Assert.StartsWith("setMeterScale 1000\nsetUseOpenPBR ", scene);
       Assert.Matches(new Regex("beginGroup \"Model\"\n.*beginGroup \"Layer 01\"\n.*beginGroup \"Box\\(.*addVertices 9 \\[0 0 0 1 0 0 0 1 0\\]\naddIndices 3 \\[0 1 2\\]\n.*setMaterialName \"Layer 01:0:0:255\"", RegexOptions.Singleline), scene);
       Assert.Equal(Result.Failure, Host.Run("DorveLioExport", doc, "").Result);
     }
