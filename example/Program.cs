@@ -1,5 +1,6 @@
 // The start: a short console program doing Rhino's part. It loads the DorveLio plug-in as Rhino
-// does, opens a small model, then runs the commands read from standard input, one a line.
+// does, opens a small model, then runs the commands read from standard input, one a line; a line
+// that is no command clicks the control of an open panel that has that text.
 using System;
 using System.Drawing;
 using System.IO;
@@ -73,7 +74,12 @@ static class Program
       if (name.Length == 0)
         continue;
       var result = RhinoHost.RunCommand(name);
-      Console.WriteLine(result == null ? "Unknown command: " + name : name + ": " + result);
+      if (result != null)
+        Console.WriteLine(name + ": " + result);
+      else if (RhinoHost.Click(name) is Eto.Forms.TextControl control)
+        Console.WriteLine(control.Text + ": " + (control is Eto.Forms.CheckBox box ? (box.Checked == true ? "checked" : "unchecked") : "clicked"));
+      else
+        Console.WriteLine("Unknown command: " + name);
     }
   }
 }

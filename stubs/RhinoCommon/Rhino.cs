@@ -1,5 +1,5 @@
 // Stand-in for Rhino (RhinoCommon): the application, the document and the host's part,
-// which loads a plug-in and runs its commands by name.
+// which loads a plug-in, runs its commands by name and clicks the controls of open panels.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,6 +7,7 @@ using System.Reflection;
 using Rhino.Commands;
 using Rhino.DocObjects.Tables;
 using Rhino.PlugIns;
+using Rhino.UI;
 
 namespace Rhino
 {
@@ -107,6 +108,19 @@ namespace Rhino
         return null;
       Load(command.PlugIn);
       return command.Run(RhinoDoc.ActiveDoc);
+    }
+
+    /// <summary>Clicks the check box or button of an open panel that has the given text, as the
+    /// user would: a check box flips, a button is pressed. Returns that control; null when no
+    /// open panel has one.</summary>
+    public static Eto.Forms.TextControl Click(string text)
+    {
+      var control = Panels.Open.OfType<Eto.Forms.Container>().SelectMany(panel => panel.Children)
+        .OfType<Eto.Forms.TextControl>().FirstOrDefault(c => (c is Eto.Forms.CheckBox || c is Eto.Forms.Button) && c.Text == text);
+      if (control is Eto.Forms.CheckBox box)
+        box.Checked = box.Checked != true;
+      (control as Eto.Forms.Button)?.PerformClick();
+      return control;
     }
   }
 }

@@ -37,7 +37,7 @@ namespace Rhino.UI
       (panel as IPanel)?.PanelShown(0, ShowPanelReason.Show);
     }
 
-    public static object GetPanel(Guid panelId) => open.TryGetValue(panelId, out var panel) ? panel : null;
+    internal static IEnumerable<object> Open => open.Values;
 
     public static void ClosePanel(Guid panelId)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using EltaLor;
 using Rhino;
@@ -99,7 +98,8 @@ namespace DorveLio.Tests
       var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "DorveLioExample.dll"))
       { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
       using var example = Process.Start(start);
-      example.StandardInput.Write("DorveLioExport\nscene\nDorveLioUpdate\nNoSuchCommand\n");
+      example.StandardInput.Write("DorveLioExport\nscene\nDorveLioUpdate\nNoSuchCommand\n" +
+                                  "DorveLioSettings\nUse OpenPBR Materials\nDorveLioExport\nplain\nOpen Manual\n");
       example.StandardInput.Close();
       string output = example.StandardOutput.ReadToEnd();
       example.WaitForExit();
@@ -109,6 +109,9 @@ namespace DorveLio.Tests
       Assert.Contains("beginTriangleObject \"Floor\"", output.Substring(output.IndexOf("connect \"Demo\"")));
       Assert.Contains("DorveLioUpdate: Success", output);
       Assert.Contains("Unknown command: NoSuchCommand", output);
+      Assert.Contains("Use OpenPBR Materials: unchecked", output);
+      Assert.DoesNotContain("setUseOpenPBR 1", File.ReadAllText(Path.Combine(dir, "plain.bip")));
+      Assert.Contains("open: https://www.vendor.example/rhino/", output);
       Directory.Delete(dir, true);
     }
 
@@ -141,9 +144,6 @@ namespace DorveLio.Tests
       Assert.Contains("DorveLio Settings panel is already open.", output);
     }
 
-    static T Control<T>(object panel, string field) =>
-      (T)typeof(DorveLioSettingsPanel).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
-
     [Fact]
     public void SettingsPanel_BoxMirrorsStoredSetting_ChangeIsStoredAndFollowedByExport()
     {
@@ -151,12 +151,11 @@ namespace DorveLio.Tests
       settings.SetBool("useOpenPBRonExport", false);
       Panels.ClosePanel(PanelId);
       Host.Run("DorveLioSettings", new RhinoDoc());
-      var box = Control<Eto.Forms.CheckBox>(Panels.GetPanel(PanelId), "useOpenPBRCheckBox");
-      Assert.False(box.Checked);
 
-      box.Checked = true;
+      var box = (Eto.Forms.CheckBox)RhinoHost.Click("Use OpenPBR Materials");
+      Assert.True(box.Checked);
       Assert.True(settings.GetBool("useOpenPBRonExport", false));
-      box.Checked = false;
+      RhinoHost.Click("Use OpenPBR Materials");
 
       Assert.False(settings.GetBool("useOpenPBRonExport", true));
       string scene = Host.Export(DemoModel.Create());
@@ -170,9 +169,8 @@ namespace DorveLio.Tests
     {
       Panels.ClosePanel(PanelId);
       Host.Run("DorveLioSettings", new RhinoDoc());
-      var button = Control<Eto.Forms.Button>(Panels.GetPanel(PanelId), "manualButton");
 
-      string output = Host.Capture(() => button.PerformClick(), "open: ");
+      string output = Host.Capture(() => RhinoHost.Click("Open Manual"), "open: ");
 
       Assert.Contains("open: https://www.vendor.example/rhino/", output);
     }
