@@ -69,7 +69,8 @@ namespace Rhino
     public void SetBool(string key, bool value) => values[key] = value;
   }
 
-  /// <summary>The host's part: loads a plug-in as Rhino does and runs its commands by name.</summary>
+  /// <summary>The host's part: loads a plug-in as Rhino does, runs its commands by name and clicks
+  /// the controls of open panels.</summary>
   public static class RhinoHost
   {
     static readonly Dictionary<string, Command> commands = new Dictionary<string, Command>();
