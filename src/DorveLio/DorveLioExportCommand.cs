@@ -81,6 +81,7 @@ namespace DorveLio
         UnsafeNativeMethods.setMeterScale(((float)scale));
 
         DorveLioPlugin.Instance.exportingScene = true;
+        DorveLioPlugin.Instance.useOpenPBR = false;
         UnsafeNativeMethods.setUseOpenPBR(DorveLioPlugin.Instance.useOpenPBRonExport);
         // The path is passed as UTF-8 bytes. The file must be opened before outputDocument writes
         // to it and closed afterwards.

@@ -66,8 +66,8 @@ namespace DorveLio
         return Result.Failure;
       }
 
-      // This uses KSSMajorVersion and KSSMinorVersion as they were last read, because this command
-      // never calls getKSSVersion. Before any render those values stay at their defaults.
+      // The version is read after connect, as the render command does.
+      UnsafeNativeMethods.getKSSVersion(ref DorveLioPlugin.Instance.KSSMajorVersion, ref DorveLioPlugin.Instance.KSSMinorVersion);
       DorveLioPlugin.Instance.useOpenPBR =
         DorveLioPlugin.Instance.KSSMajorVersion > 14 ||
         (DorveLioPlugin.Instance.KSSMajorVersion == 14 &&
@@ -79,6 +79,7 @@ namespace DorveLio
         {
         DorveLioPlugin.Instance.LayerDatas.Clear();
       }
+      DorveLioPlugin.Instance.exportingScene = false;
 
       // Only update changed geometry
       DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);

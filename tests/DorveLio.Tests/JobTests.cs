@@ -69,7 +69,7 @@ namespace DorveLio.Tests
     public void Update_SendsOnlyWhatChanged_FailedConnectShowsMessage()
     {
       var doc = DemoModel.Create();
-      Host.Run("DorveLioRender", doc);
+      Host.Run("DorveLioRender", doc, studioVersion: "14.1");
 
       var (result, output) = Host.Run("DorveLioUpdate", doc);
       Assert.Equal(Result.Success, result);
@@ -77,12 +77,14 @@ namespace DorveLio.Tests
       Assert.Matches("beginGroup \"Floor\\([^)]*\\)\"\nsetFlags \\d+\nendGroup", output);
       Assert.DoesNotContain("beginTriangleObject", output);
 
+      Host.Export(doc);
       var floor = new Mesh();
       floor.Vertices.AddRange(new[] { new Point3f(0, 0, 0), new Point3f(2000, 0, 0), new Point3f(0, 2000, 0) });
       floor.Faces.Add(new MeshFace(0, 1, 2));
       doc.Objects.Replace(IdOf(doc, "Floor"), floor);
-      output = Host.Run("DorveLioUpdate", doc).Output;
+      output = Host.Run("DorveLioUpdate", doc, studioVersion: "14.1").Output;
       Assert.Contains("beginTriangleObject \"Floor\"\naddVertices 9 [0 0 0 2000 0 0 0 2000 0]", output);
+      Assert.DoesNotContain("setUseOpenPBR 1", output);
       Assert.DoesNotContain("beginTriangleObject \"Wall\"", output);
       Assert.DoesNotContain("beginTriangleObject \"Column\"", output);
 
@@ -158,6 +160,7 @@ namespace DorveLio.Tests
       RhinoHost.Click("Use OpenPBR Materials");
 
       Assert.False(settings.GetBool("useOpenPBRonExport", true));
+      Host.Run("DorveLioRender", DemoModel.Create());
       string scene = Host.Export(DemoModel.Create());
       Assert.DoesNotContain("setUseOpenPBR 1", scene);
       Assert.Contains("setMaterialName \"Gold\"\nsetDiffuse", scene);
