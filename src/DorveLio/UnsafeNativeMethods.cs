@@ -303,7 +303,7 @@ namespace DorveLio
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void closeFileFunc();
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void beginGroupFunc(byte[] set);
+      public delegate void beginGroupFunc(byte[] name);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void endGroupFunc();
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -311,28 +311,28 @@ namespace DorveLio
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void setFlagsFunc(int flags);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void beginInstanceObjectFunc(byte[] set);
+      public delegate void beginInstanceObjectFunc(byte[] name);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void endInstanceObjectFunc();
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void setInstanceIdFunc(Int32 id);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void beginTriangleObjectFunc(byte[] set);
+      public delegate void beginTriangleObjectFunc(byte[] name);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void endTriangleObjectFunc(ref Int32 someid);
+      public delegate void endTriangleObjectFunc(ref Int32 id);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void addVerticesFunc(float[] vertices, int numVertices);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void addIndicesFunc(int[] vertices, int numVertices);
+      public delegate void addIndicesFunc(int[] indices, int numIndices);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void addNormalsFunc(float[] normals, Int32 numNormals);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void addUvsFunc(float[] uvs, Int32 numUvs);
 
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void beginNURBSObjectFunc(byte[] set);
+      public delegate void beginNURBSObjectFunc(byte[] name);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      public delegate void beginNURBSInstanceFunc(byte[] set);
+      public delegate void beginNURBSInstanceFunc(byte[] name);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       public delegate void endNURBSObjectFunc(ref Int32 id);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
