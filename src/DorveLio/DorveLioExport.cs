@@ -163,7 +163,7 @@ namespace DorveLio
                 // applied. PBR colours below are already 0–1.
                 UnsafeNativeMethods.setEmissionColor((float)Math.Pow(material.EmissionColor.R / 255.0, original_gamma), (float)Math.Pow(material.EmissionColor.G / 255.0, original_gamma), (float)Math.Pow(material.EmissionColor.B / 255.0, original_gamma));
                 // Default luminance. The physically based branch may replace it further down.
-                UnsafeNativeMethods.setEmissionLuminance((float)1000.0);
+                UnsafeNativeMethods.setEmissionLuminance(1000.0f);
 
                 if (material.IsPhysicallyBased)
                 {
@@ -210,7 +210,7 @@ namespace DorveLio
                     UnsafeNativeMethods.setSpecularIor(specularIor);
 
                     //Transmission
-                    UnsafeNativeMethods.setTransmissionWeight((float)t);
+                    UnsafeNativeMethods.setTransmissionWeight(t);
                     UnsafeNativeMethods.setTransmissionColor((float)Math.Pow(pbrMaterial.BaseColor.R, original_gamma), (float)Math.Pow(pbrMaterial.BaseColor.G, original_gamma), (float)Math.Pow(pbrMaterial.BaseColor.B, original_gamma));
 
                     //Subsurface
@@ -235,14 +235,14 @@ namespace DorveLio
                     float pbrEmissionMax = Math.Max(Math.Max(pbrMaterial.Emission.R, pbrMaterial.Emission.G), pbrMaterial.Emission.B);
                     // Highest displayed emission channel on the 0–255 scale, used to recover how
                     // bright the PBR emission is compared with its displayed colour.
-                    float EmissionColorMax = Math.Max(Math.Max(material.EmissionColor.R, material.EmissionColor.G), material.EmissionColor.B);
+                    float emissionColorMax = Math.Max(Math.Max(material.EmissionColor.R, material.EmissionColor.G), material.EmissionColor.B);
                     // Guards the division below. With black emission the default luminance of 1000
                     // stays.
-                    if (EmissionColorMax > 0)
+                    if (emissionColorMax > 0)
                     {
                         // For example, a PBR emission max of 2.0 with a displayed max of 255 gives
                         // 2.0 / 1.0 * 700 = 1400.
-                        UnsafeNativeMethods.setEmissionLuminance(pbrEmissionMax / (EmissionColorMax / 255.0f) * 700.0f);
+                        UnsafeNativeMethods.setEmissionLuminance(pbrEmissionMax / (emissionColorMax / 255.0f) * 700.0f);
                     }
 
                     //Alpha
@@ -754,10 +754,10 @@ namespace DorveLio
                 objectName = layer.Name;
             }
 
-            string shortGuid = string.Format("({0})", obj.Attributes.ObjectId);
+            string guidSuffix = string.Format("({0})", obj.Attributes.ObjectId);
             // The upper-cased object id is appended, so objects with the same name still get
             // distinct group names, for example "Box(0A1B...)".
-            string dorvelioName = string.Format("{0}{1}", objectName, shortGuid.ToUpper());
+            string dorvelioName = string.Format("{0}{1}", objectName, guidSuffix.ToUpper());
             Material material = getMaterial(obj, layer);
             bool updated = layerUpdated;
 
