@@ -17,10 +17,10 @@ namespace DorveLio
         {
             // The panel is found by its type GUID, so the same panel that is already open is never
             // opened a second time.
-            var strGuid = typeof(DorveLioSettingsPanel).GUID;
-            if (!Panels.IsPanelVisible(strGuid))
+            var panelId = typeof(DorveLioSettingsPanel).GUID;
+            if (!Panels.IsPanelVisible(panelId))
             {
-                Panels.OpenPanel(strGuid);
+                Panels.OpenPanel(panelId);
                 return Result.Success;
             }
             RhinoApp.WriteLine("DorveLio Settings panel is already open.");
